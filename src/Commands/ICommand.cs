@@ -1,0 +1,6 @@
+namespace SmartContainer.Commands
+{
+    public interface ICommand
+    {
+    }
+}
