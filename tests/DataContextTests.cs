@@ -8,6 +8,7 @@ using System.Linq;
 using System.Threading;
 using SmartContainer;
 using SmartContainer.Commands;
+using SmartContainer.Providers;
 using Xunit;
 
 namespace SmartContainer.Tests
@@ -238,7 +239,8 @@ namespace SmartContainer.Tests
         public void ConvertValueWritesSqlTextInvariantly()
         {
             var culture = Thread.CurrentThread.CurrentCulture;
-            Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
+            Thread.CurrentThread.CurrentCulture = (CultureInfo)CultureInfo.GetCultureInfo("de-DE").Clone();
+            Thread.CurrentThread.CurrentCulture.DateTimeFormat.TimeSeparator = ".";
             try
             {
                 using (var store = new Store(TypeProvider.SqLite, ""))
@@ -247,6 +249,8 @@ namespace SmartContainer.Tests
                     var values = new object[] { null, "O'Brien", 'x', guid, true, false, 2.5m, 1.25, Tables.Product, new DateTime(2026, 1, 2, 3, 4, 5), TimeSpan.FromHours(1) };
                     var expected = new[] { "null", "'O''Brien'", "'x'", "'" + guid + "'", "1", "0", "2.5", "1.25", "0", "'2026-01-02 03:04:05'", "'01:00:00'" };
                     Assert.Equal(expected, values.Select(o => store.Provider.ConvertValue(o)));
+                    Assert.Equal("'2026-01-02T03:04:05'", new SqlServer().ConvertValue(values[9]));
+                    Assert.Equal("TO_DATE('2026-01-02 03:04:05', 'YYYY-MM-DD HH24:MI:SS')", new Oracle().ConvertValue(values[9]));
                 }
             }
             finally

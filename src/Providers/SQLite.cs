@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 
 namespace SmartContainer.Providers
@@ -61,7 +62,7 @@ namespace SmartContainer.Providers
 
             switch (value.GetType().FullName)
             {
-                case "System.DateTime": return String.Format("'{0}'", (Convert.ToDateTime(value)).ToString("yyyy-MM-dd HH:mm:ss"));
+                case "System.DateTime": return String.Format("'{0}'", (Convert.ToDateTime(value)).ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture));
                 default: return base.ConvertValue(value);
             }
         }
