@@ -231,6 +231,10 @@ namespace SmartContainer
                 }
                 catch (Exception ex)
                 {
+                    if (Transaction != null)
+                        Transaction.Dispose();
+                    Connection.Close();
+                    Commands.Clear();
                     throw ex;
                 }
             }

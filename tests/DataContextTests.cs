@@ -109,9 +109,14 @@ namespace SmartContainer.Tests
                 store.Insert(Tables.Product, new Product() { Name = "Lost" }, returnKeyProperty: true);
                 store.Insert(Tables.Product, new Product(), setProperties: new Dictionary<string, string>() { { "Missing", "1" } });
                 Assert.ThrowsAny<Exception>(() => store.Execute());
+                Assert.Empty(store.Commands);
+                Assert.Equal(System.Data.ConnectionState.Closed, store.Connection.State);
+
+                store.Insert(Tables.Product, new Product() { Name = "Milk" }, returnKeyProperty: true);
+                store.Execute();
             }
             using (var store = new Store(TypeProvider.SqLite, ConnectionString))
-                Assert.Equal(new[] { "Tea", "Jam" }, store.ExecuteSelect<Product>(Tables.Product).Select(o => o.Name));
+                Assert.Equal(new[] { "Tea", "Jam", "Milk" }, store.ExecuteSelect<Product>(Tables.Product).Select(o => o.Name));
         }
 
         [Fact]
