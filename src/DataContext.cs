@@ -429,7 +429,7 @@ namespace SmartContainer
                     MethodAttributes.Public | MethodAttributes.HideBySig;
                 // Define the "get" accessor method
                 MethodBuilder currGetPropMthdBldr =
-                    type.DefineMethod("get_value", GetSetAttr, column.Value, Type.EmptyTypes);
+                    type.DefineMethod("get_" + columnName, GetSetAttr, column.Value, Type.EmptyTypes);
                 ILGenerator currGetIL = currGetPropMthdBldr.GetILGenerator();
                 currGetIL.Emit(OpCodes.Ldarg_0);
                 currGetIL.Emit(OpCodes.Ldfld, fieldPropery);
@@ -437,7 +437,7 @@ namespace SmartContainer
 
                 // Define the "set" accessor method
                 MethodBuilder currSetPropMthdBldr =
-                    type.DefineMethod("set_value", GetSetAttr, null, new Type[] { column.Value });
+                    type.DefineMethod("set_" + columnName, GetSetAttr, null, new Type[] { column.Value });
                 ILGenerator currSetIL = currSetPropMthdBldr.GetILGenerator();
                 currSetIL.Emit(OpCodes.Ldarg_0);
                 currSetIL.Emit(OpCodes.Ldarg_1);

@@ -163,9 +163,11 @@ namespace SmartContainer.Tests
                 Assert.Equal(new[] { "Tea", "O'Brien's jam" }, names.Select(o => o.Name));
                 Assert.All(names, o => Assert.Equal(0, o.Stock));
 
-                var rows = store.ExecuteSelect<object>(Tables.Product, determineProperties: new List<string>() { "Name", "Stock" });
+                var rows = store.ExecuteSelect<object>(Tables.Product, determineProperties: new List<string>() { "Id", "Name", "Stock" });
                 var type = rows[0].GetType();
-                Assert.Equal(new[] { "Name", "Stock" }, type.GetProperties().Select(o => o.Name));
+                Assert.Equal(new[] { "Id", "Name", "Stock" }, type.GetProperties().Select(o => o.Name));
+                Assert.Equal(2L, type.GetProperty("Id").GetValue(rows[1], null));
+                Assert.Equal(new[] { "get_Id", "get_Name", "get_Stock" }, type.GetProperties().Select(o => o.GetGetMethod().Name));
                 Assert.Equal("Tea", type.GetProperty("Name").GetValue(rows[0], null));
                 Assert.Equal(9L, type.GetProperty("Stock").GetValue(rows[1], null));
             }
