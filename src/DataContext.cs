@@ -99,10 +99,12 @@ namespace SmartContainer
                 TypeProvider = TypeProvider.SqlServer;
             else if (Connection.GetType().FullName == "System.Data.SQLite.SQLiteConnection")
                 TypeProvider = TypeProvider.SqLite;
+            else if (Connection.GetType().FullName == "System.Data.OracleClient.OracleConnection")
+                TypeProvider = TypeProvider.Oracle;
 
             Commands = new List<ICommand>(); 
             CreateProvider();                        
-            ConnectionString = Connection.ConnectionString;
+            _ConnectionString = Connection.ConnectionString;
         }
         public void Insert(T tableName, object entity, string keyProperty = null, bool returnKeyProperty = false, Dictionary<string, string> setProperties = null, List<string> determineProperties = null)
         {

@@ -184,9 +184,14 @@ namespace SmartContainer.Tests
         }
 
         [Fact]
-        public void ContextOnSQLiteConnectionUsesSQLiteProvider()
+        public void ContextOnConnectionUsesItsProvider()
         {
-            using (var store = new Store(new SQLiteConnection(ConnectionString)))
+            using (var store = new Store(new System.Data.OracleClient.OracleConnection()))
+                Assert.Equal(TypeProvider.Oracle, store.TypeProvider);
+
+            var connection = new SQLiteConnection(ConnectionString);
+            connection.Open();
+            using (var store = new Store(connection))
             {
                 Assert.Equal(TypeProvider.SqLite, store.TypeProvider);
                 var tea = new Product() { Name = "Tea" };
