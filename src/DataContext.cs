@@ -373,11 +373,11 @@ namespace SmartContainer
                             {
                                 createType = true;
                                 var columns = new Dictionary<string, Type>();
-                                Boolean columsCheck = columnsSelect.Count > 0;
+                                Boolean columnsCheck = columnsSelect.Count > 0;
                                 for (int i = 0; i < dr.FieldCount; i++)
                                 {
                                     var name = dr.GetName(i);
-                                    if (columsCheck)
+                                    if (columnsCheck)
                                     {
                                         if (columnsSelect.Contains(name))
                                         {
@@ -424,7 +424,7 @@ namespace SmartContainer
             {
                 string columnName = column.Key;
 
-                FieldBuilder fieldPropery = type.DefineField("_" + columnName, column.Value, FieldAttributes.Private);
+                FieldBuilder fieldProperty = type.DefineField("_" + columnName, column.Value, FieldAttributes.Private);
                 PropertyBuilder property = type.DefineProperty(columnName, System.Reflection.PropertyAttributes.None, column.Value,
                     new Type[] { column.Value });
                 MethodAttributes GetSetAttr =
@@ -434,7 +434,7 @@ namespace SmartContainer
                     type.DefineMethod("get_" + columnName, GetSetAttr, column.Value, Type.EmptyTypes);
                 ILGenerator currGetIL = currGetPropMthdBldr.GetILGenerator();
                 currGetIL.Emit(OpCodes.Ldarg_0);
-                currGetIL.Emit(OpCodes.Ldfld, fieldPropery);
+                currGetIL.Emit(OpCodes.Ldfld, fieldProperty);
                 currGetIL.Emit(OpCodes.Ret);
 
                 // Define the "set" accessor method
@@ -443,7 +443,7 @@ namespace SmartContainer
                 ILGenerator currSetIL = currSetPropMthdBldr.GetILGenerator();
                 currSetIL.Emit(OpCodes.Ldarg_0);
                 currSetIL.Emit(OpCodes.Ldarg_1);
-                currSetIL.Emit(OpCodes.Stfld, fieldPropery);
+                currSetIL.Emit(OpCodes.Stfld, fieldProperty);
                 currSetIL.Emit(OpCodes.Ret);
 
                 // Last, we must map the two methods created above to our PropertyBuilder to 
